@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Blocks;
+using static ml_classes.Blocks;
 
 namespace ml_classes
 {

@@ -1,0 +1,6 @@
+namespace ml_classes
+{
+    public class audiodata
+    {
+    }
+}
