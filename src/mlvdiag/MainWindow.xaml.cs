@@ -293,25 +293,26 @@ namespace mlvdiag
 
         private void _blockList_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // The row index is used directly as an index into the first file's block list. Rows
-            // from later files continue the same count, so they do not index their own file's
-            // blocks.
+            // Rows are listed in the order of rawFiles, so each file's block count is taken off
+            // the row index until it falls inside file f's blocks.
             int pos = (sender as ListView).Items.IndexOf((sender as ListView).SelectedItems[0]);
+            int f = 0;
+            while (pos >= rawFiles[f].MLVBlocks.Count)
+                pos -= rawFiles[f++].MLVBlocks.Count;
             // Reading the selected block
-            String type = rawFiles[0].MLVBlocks[pos].blockTag;
+            String type = rawFiles[f].MLVBlocks[pos].blockTag;
             Byte[] buffer;
             Byte[] buffer2;
        
             string b = "", s = "", d = "";
-            buffer = io.readMLVBlock(rawFiles[0].MLVBlocks[pos], rawFiles[0]);
-            // Blocks of 255 bytes or more are cut to a 256-byte preview buffer. Only the first 255
-            // bytes are copied into it, so the last byte keeps its default value of zero.
-            if (buffer.Length < 255)
+            buffer = io.readMLVBlock(rawFiles[f].MLVBlocks[pos], rawFiles[f]);
+            // Blocks longer than 256 bytes are cut to a 256-byte preview buffer.
+            if (buffer.Length <= 256)
                 buffer2 = buffer;
             else
             {
                 buffer2 = new byte[256];
-                Array.Copy(buffer, 0, buffer2, 0, 255);
+                Array.Copy(buffer, 0, buffer2, 0, 256);
             }
 
             // First() throws if the block tag has no entry in typeDesc. Every tag that can appear
@@ -405,10 +406,11 @@ namespace mlvdiag
             l = 0;
             // This overwrites buffer2 in place, and buffer2 can be the same array that
             // readMLVBlock returned. It must stay after the hex and decimal previews, or they
-            // would show the substituted dots. Bytes below 0x1f or above 0x7f become '.'.
+            // would show the substituted dots. Bytes outside printable ASCII (0x20 to 0x7e)
+            // become '.'.
             for (int i = 0; i < buffer2.Length; i++)  // sanitize
             {
-                if (buffer2[i] < 0x1f || buffer2[i] > 0x7f)
+                if (buffer2[i] < 0x20 || buffer2[i] > 0x7e)
                     buffer2[i] = 0x2e;
             }
             // The string view uses the same field widths and colours as the hex view, so column
