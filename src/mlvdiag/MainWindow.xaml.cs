@@ -152,7 +152,7 @@ namespace mlvdiag
                     chunkDesc = new string[] { "blocktype", "blockSize", "timestamp", "wb_mode", "kelvin", "wbgain_r", "wbgain_g", "wbgain_b", "wbs_gm", "wbs_ga"} });
             typeDesc.Add(new mlvBlockDesc { 
                     type = "STYL",
-                    order = new byte[] { 4,   4, 8,     4,        4,       4,         4,          16 },
+                    order = new byte[] { 4,   4, 8,     4,        4,       4,         4,          4,          16 },
                     desc = "Picturestyle Data",
                     chunkDesc = new string[] { "blocktype", "blockSize", "timestamp", "picStyleId", "contrast", "sharpness", "saturation", "colortone", "picStyle"} });
             typeDesc.Add(new mlvBlockDesc { 
@@ -202,48 +202,57 @@ namespace mlvdiag
             int pos = 0;
 
             foreach (String element in files)
-                if (io.isMLV(element) == true)
+                try
                 {
-                    raw importRaw = new raw();
-                    data fileData = new data();
-
-                    fileData.metaData = new metadata();
-                    fileData.fileData = new filedata();
-                    fileData.threadData = new threaddata();
-                    fileData.lensData = new lensdata();
-                    fileData.audioData = new audiodata();
-
-                    fileData.metaData.version = version;
-
-                    importRaw.data = fileData;
-                    importRaw.data.metaData.isMLV = true;
-
-                    io.setFileinfoData(element, importRaw.data.fileData);
-                    io.createMLVBlockList(element, importRaw);
-                    io.getMLVAttributes(element, Blocks.mlvBlockList, importRaw);
-
-                    // The list is a UI control and this method runs on a worker task, so rows are
-                    // added through the dispatcher. pos is read and incremented inside that
-                    // callback.
-                    this.Dispatcher.Invoke(new Action(() =>
+                    if (io.isMLV(element) == true)
                     {
-                        foreach (var item in importRaw.MLVBlocks)
+                        raw importRaw = new raw();
+                        data fileData = new data();
+
+                        fileData.metaData = new metadata();
+                        fileData.fileData = new filedata();
+                        fileData.threadData = new threaddata();
+                        fileData.lensData = new lensdata();
+                        fileData.audioData = new audiodata();
+
+                        fileData.metaData.version = version;
+
+                        importRaw.data = fileData;
+                        importRaw.data.metaData.isMLV = true;
+
+                        io.setFileinfoData(element, importRaw.data.fileData);
+                        io.createMLVBlockList(element, importRaw);
+                        io.getMLVAttributes(element, Blocks.mlvBlockList, importRaw);
+
+                        // The list is a UI control and this method runs on a worker task, so rows are
+                        // added through the dispatcher. pos is read and incremented inside that
+                        // callback.
+                        this.Dispatcher.Invoke(new Action(() =>
                         {
-                            var it = new lvItem();
-                            it.pos = (pos++).ToString();
-                            it.type = item.blockTag;
-                            it.file = item.fileNo.ToString();
-                            it.timestamp = item.timestamp.ToString();
-                            it.offset = item.fileOffset.ToString("X8");
-                            it.size = item.blockLength.ToString();
-                            _blockList.Items.Add(it);
-                        }
-                    }));
+                            foreach (var item in importRaw.MLVBlocks)
+                            {
+                                var it = new lvItem();
+                                it.pos = (pos++).ToString();
+                                it.type = item.blockTag;
+                                it.file = item.fileNo.ToString();
+                                it.timestamp = item.timestamp.ToString();
+                                it.offset = item.fileOffset.ToString("X8");
+                                it.size = item.blockLength.ToString();
+                                _blockList.Items.Add(it);
+                            }
+                        }));
 
-                    // rawFiles is only added to here. Previews and the minimal save use its first
-                    // entry.
-                    rawFiles.Add(importRaw);
+                        // rawFiles is only added to here. The minimal save uses its first entry; a
+                        // preview uses the entry that holds the selected row.
+                        rawFiles.Add(importRaw);
 
+                    }
+                }
+                catch (Exception ex)
+                {
+                    // A file that cannot be read is reported and skipped, so the timer still stops
+                    // and the remaining files are still loaded.
+                    this.Dispatcher.Invoke(new Action(() => MessageBox.Show(this, element + ": " + ex.Message, "mlvdiag")));
                 }
 
             progressDragDrop.Stop();
