@@ -9,7 +9,6 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using System.Threading.Tasks;
 using Microsoft.Win32;
 using System.IO;
 using ml_classes;
