@@ -487,7 +487,7 @@ namespace mlvdiag
                 o.Close();
     }
 
-        private void _prevDec_MouseUp(object sender, MouseButtonEventArgs e)
+        private void _prevHex_MouseUp(object sender, MouseButtonEventArgs e)
         {
 
         }
