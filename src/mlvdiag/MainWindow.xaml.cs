@@ -293,7 +293,7 @@ namespace mlvdiag
                     value = (int)_dragDropProgressBar.Value;
                     // The value wraps back to 0 after 99, matching the bar's Maximum of 100.
                     value = (value+1) % 100;
-                    _dragDropProgressBar.Value = (double)value;
+                    _dragDropProgressBar.Value = value;
                     _dragDropProgressBar.InvalidateVisual();
                 }));
         }
@@ -329,7 +329,6 @@ namespace mlvdiag
 
             _typeDesc.Text = blockstructure.desc;
             byte[] desc = blockstructure.order;
-            String[] chunkdesc = blockstructure.chunkDesc;
 
             _prevHex.Document.Blocks.Clear();
             _prevStr.Document.Blocks.Clear();
@@ -379,23 +378,19 @@ namespace mlvdiag
                     // little-endian on x86.
                     if (len == 1)
                     {
-                        byte value1 = buffer2[j];
-                        d = value1.ToString();
+                        d = buffer2[j].ToString();
                     }
                     if (len == 2)
                     {
-                        byte[] value2 = buffer2.Skip(j).Take(len).ToArray();
-                        d = BitConverter.ToUInt16(value2,0).ToString();
+                        d = BitConverter.ToUInt16(buffer2.Skip(j).Take(len).ToArray(), 0).ToString();
                     }
                     if (len == 4)
                     {
-                        byte[] value4 = buffer2.Skip(j).Take(len).ToArray();
-                        d = BitConverter.ToUInt32(value4, 0).ToString();
+                        d = BitConverter.ToUInt32(buffer2.Skip(j).Take(len).ToArray(), 0).ToString();
                     }
                     if (len == 8)
                     {
-                        byte[] value8 = buffer2.Skip(j).Take(len).ToArray();
-                        d = BitConverter.ToUInt64(value8, 0).ToString();
+                        d = BitConverter.ToUInt64(buffer2.Skip(j).Take(len).ToArray(), 0).ToString();
                     }
                     // Only one leading zero is added, so "7" becomes "07" and "42" becomes "042".
                     // Longer values are left as they are.
@@ -425,13 +420,13 @@ namespace mlvdiag
             // positions line up.
             foreach (byte len in desc)
             {
-                 s = ASCIIEncoding.UTF8.GetString(buffer2.Skip(j).Take(len).ToArray());
+                 s = Encoding.UTF8.GetString(buffer2.Skip(j).Take(len).ToArray());
                  sp.Inlines.Add(new Run(s) { Background = markColors[l++ % 15], ToolTip = "" });
                  j += len;
             }
             if (buffer2.Length > j)
             {
-                    s = (ASCIIEncoding.UTF8.GetString(buffer2.Skip(j).Take(256-j).ToArray()));
+                    s = Encoding.UTF8.GetString(buffer2.Skip(j).Take(256-j).ToArray());
                     sp.Inlines.Add(new Run(s) { Background = Brushes.White});
             }
         
@@ -446,7 +441,7 @@ namespace mlvdiag
 
             // The copy is written next to the source as <name>.MIN.MLV. It is taken from the first
             // dropped file only.
-            string filename = (rawFiles[0]).data.fileData.sourcePath + System.IO.Path.DirectorySeparatorChar + (rawFiles[0]).data.fileData.fileNameOnly + ".MIN.MLV";
+            string filename = rawFiles[0].data.fileData.sourcePath + System.IO.Path.DirectorySeparatorChar + rawFiles[0].data.fileData.fileNameOnly + ".MIN.MLV";
             // The stream opens in Append mode, so any earlier copy is deleted first. Without that,
             // output would pile up on each save.
             File.Delete(filename);
