@@ -328,7 +328,7 @@ namespace mlvdiag
             mlvBlockDesc blockstructure = typeDesc.Where(x => x.type == type).First();
 
             _typeDesc.Text = blockstructure.desc;
-            byte[] desc = blockstructure.order;
+            byte[] widths = blockstructure.order;
 
             _prevHex.Document.Blocks.Clear();
             _prevStr.Document.Blocks.Clear();
@@ -345,7 +345,7 @@ namespace mlvdiag
             // Each entry in order is the byte width of one field, so each field gets its own
             // coloured run. For MLVI the widths add up to 52, so bytes from 52 up to the end of
             // the preview follow as an uncoloured run.
-            foreach (byte len in desc)
+            foreach (byte len in widths)
             {
                 b = BitConverter.ToString(buffer2.Skip(j).Take(len).ToArray()).Replace("-", " ");
                 // Colours cycle over the first 15 brushes. The 16th field gets the same colour as
@@ -367,7 +367,7 @@ namespace mlvdiag
             j = 0;
             l = 0;
           
-            foreach (byte len in desc)
+            foreach (byte len in widths)
             {
                 // Field 0 is the 4-byte block tag, which has no useful number. l still advances,
                 // so each decimal line keeps the same colour as its field in the hex view.
@@ -418,7 +418,7 @@ namespace mlvdiag
             }
             // The string view uses the same field widths and colours as the hex view, so column
             // positions line up.
-            foreach (byte len in desc)
+            foreach (byte len in widths)
             {
                  s = Encoding.UTF8.GetString(buffer2.Skip(j).Take(len).ToArray());
                  sp.Inlines.Add(new Run(s) { Background = markColors[l++ % 15], ToolTip = "" });
